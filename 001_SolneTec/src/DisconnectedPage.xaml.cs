@@ -19,7 +19,7 @@ namespace SolneTec
         }
         private void restartappButton_Clicked(System.Object sender, System.EventArgs e)
         {
-
+            MainPage.m.Restart(false, "");
         }
     }
 }

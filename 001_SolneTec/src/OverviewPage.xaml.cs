@@ -47,7 +47,7 @@ namespace SolneTec
         public void Update()
         {
             // ....... status rocket  ........
-            if (MainPage.m.status >= MainPage.FlightStatus.STATUS_STARTED)
+            if (MainPage.m.status >= MainPage.FlightStatus.STATUS_ENGAGED_COUNTDOWN)
             {
                 rocButton.Text = "ARMED...";
                 MainPage.m.flightEngaged = true;

@@ -12,6 +12,9 @@ namespace SolneTec
 
         int uii = 0;
 
+        // State names, indexed by (int)MainPage.m.status; the speaker says them too.
+        public static string[] hrstra = new string[] { "IDLE DISARMED", "PYRO UNLOCKED", "COUNTDOWN", "WAIT LAUNCH", "ASCENT", "DESCENT", "TOUCHDOWN" };
+
         public void UpdateData()
         {
             channellabel.Text = "• <strong>" + MainPage.m._gsHandler.channelSTR + "</strong>";
@@ -59,7 +62,7 @@ namespace SolneTec
                 ((Frame)statuslabel.Parent).IsVisible = true;
             }
 
-            // This palette is indexed by (int)MainPage.m.status, as is the name array below, so
+            // This palette is indexed by (int)MainPage.m.status, as is the name array hrstra, so
             // both must keep one entry per state in the same order (seven states, 0 to 6).
             Color[] statuscols = new Color[] { Color.White, Color.Yellow, Color.Turquoise, Color.OrangeRed, Color.CornflowerBlue, Color.Fuchsia, Color.MediumSpringGreen };
 
@@ -85,7 +88,6 @@ namespace SolneTec
             }
             else
             {
-                string[] hrstra = new string[] { "IDLE DISARMED", "PYRO UNLOCKED", "COUNTDOWN", "WAIT LAUNCH", "ASCENT", "DESCENT", "TOUCHDOWN" };
                 statuslabel.Text = "<strong>" + hrstra[(int)MainPage.m.status] + "</strong>";
             }
                 

@@ -15,7 +15,6 @@ using Android.Hardware.Usb;
 using Android;
 using Android.Content;
 using Android.Views;
-using Android.Widget;
 
 using Hoho.Android.UsbSerial.Driver;
 using Hoho.Android.UsbSerial.Extensions;

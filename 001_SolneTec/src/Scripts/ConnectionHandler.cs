@@ -352,8 +352,8 @@ namespace SolneTec.Scripts
 
         public void BT_ClosePort()
         {
-            detectedBTDev.CancelConnection();
-            BTadapter.Advertiser.Stop();
+            detectedBTDev?.CancelConnection();
+            BTadapter?.Advertiser.Stop();
         }
 
         public int BT_DataRecevied()
