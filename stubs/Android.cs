@@ -183,9 +183,10 @@ namespace Android.Views
 {
     public class Window
     {
-        public Android.Graphics.Color StatusBarColor { get; private set; }
-
-        public void SetStatusBarColor(Android.Graphics.Color color) => StatusBarColor = color;
+        /// <summary>The screen stand-in draws no status bar.</summary>
+        public void SetStatusBarColor(Android.Graphics.Color color)
+        {
+        }
     }
 }
 
@@ -204,10 +205,7 @@ namespace Android.Content
     {
         public Intent(string action)
         {
-            Action = action;
         }
-
-        public string Action { get; }
     }
 }
 
@@ -229,10 +227,7 @@ namespace Android.App
     {
         public IntentFilterAttribute(string[] actions)
         {
-            Actions = actions;
         }
-
-        public string[] Actions { get; }
     }
 
     public class Activity : Context

@@ -83,18 +83,20 @@ namespace Hoho.Android.UsbSerial.Driver
 
         public UsbDevice Device { get; }
 
-        public bool DTR { get; private set; }
-        public bool RTS { get; private set; }
-
         public int Write(byte[] src, int timeoutMillis)
         {
             GroundStation.Current.Receive(src);
             return src.Length;
         }
 
-        public void SetDTR(bool value) => DTR = value;
+        /// <summary>The stand-in station sends whatever the control lines say.</summary>
+        public void SetDTR(bool value)
+        {
+        }
 
-        public void SetRTS(bool value) => RTS = value;
+        public void SetRTS(bool value)
+        {
+        }
 
         public void Close() => GroundStation.Current.Detach("USB");
     }

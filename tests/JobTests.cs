@@ -66,6 +66,8 @@ namespace SolneTec.Tests
             using var phone = new Phone(links: "ble");
             phone.ConnectBle();
             Assert.Equal(new[] { "ppp", "connect0" }, phone.GS.Received);
+            phone.Send(Packet()); // in 20-byte notifications
+            phone.WaitFor("RSSI -50dBm");
         }
 
         [Fact]
@@ -81,6 +83,7 @@ namespace SolneTec.Tests
             Assert.Contains("• CHARLIE", overview);
             Assert.Contains("MAX: 300 m", overview);
             Assert.Contains("FIXED", overview);
+            Assert.Contains("[ ARM FOR FLIGHT ]", overview); // pyro unlocked is not armed for flight
             Assert.Contains("ANGLE\n12", overview);
             phone.WaitFor("120 m");
             phone.WaitFor("Galvobex #12");

@@ -194,7 +194,11 @@ namespace SolneTec.Tests
                 }
                 launcher.StandardInput.WriteLine(command);
             }
-            Assert.True(launcher.WaitForExit(10000), "The launcher is still running:\n" + output);
+            if (!launcher.WaitForExit(10000))
+            {
+                launcher.Kill();
+                Assert.Fail("The launcher is still running:\n" + output);
+            }
             return (output.ToString(), launcher.ExitCode);
         }
 

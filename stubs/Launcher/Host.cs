@@ -23,6 +23,9 @@ namespace Launcher
 
         Thread main;
 
+        /// <summary>Called on the main thread when an exception has ended the app.</summary>
+        public Action Crashed;
+
         /// <summary>
         /// Creates the [Activity(MainLauncher = true)] class on a new main thread and calls
         /// OnCreate(null), OnStart and OnResume, as Android does.
@@ -44,6 +47,7 @@ namespace Launcher
                 });
                 Looper.Loop();
                 started.Set();
+                if (Looper.MainLooper.Crash != null) Crashed?.Invoke();
             });
             main.Start();
             started.Wait();

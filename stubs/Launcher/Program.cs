@@ -2,7 +2,7 @@
 using System;
 using Launcher;
 
-var host = new Host();
+var host = new Host { Crashed = () => Environment.Exit(1) };
 host.Start();
 Console.WriteLine("Commands: " + Host.Commands);
 Console.Write(host.Screen());

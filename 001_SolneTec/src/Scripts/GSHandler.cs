@@ -123,7 +123,6 @@ namespace SolneTec.Scripts
             Log("< " + line);
             if (line == "GS:OK")
             {
-                if (gsStarted) return;
                 gsStarted = true;
                 MainPage.m._connectionHandler.ConnectedToGSSuccess();
                 MainPage.m.GSConnected();
