@@ -35,6 +35,21 @@ namespace Android.OS
     {
     }
 
+    public enum BuildVersionCodes
+    {
+        R = 30,
+        S = 31
+    }
+
+    public static class Build
+    {
+        public static class VERSION
+        {
+            /// <summary>The phone's Android version: 12 (S), unless a test sets another.</summary>
+            public static BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.S;
+        }
+    }
+
     /// <summary>
     /// The main thread's loop: posted work runs in order, delayed work when it is due, one at a
     /// time. An exception that reaches it ends the loop, as it ends an Android app.
@@ -262,10 +277,14 @@ namespace Android.App
         {
             Looper.MainLooper.Post(() =>
             {
-                Console.WriteLine("PERMISSION granted: " + string.Join(", ", permissions));
-                OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => Permission.Granted).ToArray());
+                Console.WriteLine("PERMISSION granted: " + string.Join(", ", permissions.Where(Knows)));
+                OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => Knows(p) ? Permission.Granted : Permission.Denied).ToArray());
             });
         }
+
+        /// <summary>Whether the phone's Android has the permission: before 12 (S) there is no Bluetooth scan or connect one.</summary>
+        internal static bool Knows(string permission)
+            => Build.VERSION.SdkInt >= BuildVersionCodes.S || (permission != Manifest.Permission.BluetoothScan && permission != Manifest.Permission.BluetoothConnect);
     }
 
     [Flags]

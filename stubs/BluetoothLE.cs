@@ -224,9 +224,12 @@ namespace Plugin.BluetoothLE
 
         public IObservable<CharacteristicGattResult> WhenNotificationReceived() => device.notifications;
 
+        /// <summary>The result comes later; a write to a station that is gone (off, or not connected) fails.</summary>
         public IObservable<CharacteristicGattResult> WriteWithoutResponse(byte[] value)
         {
-            if (device.Status == ConnectionStatus.Connected) device.Station.Receive(value);
+            if (device.Status != ConnectionStatus.Connected || !device.Station.IsOn)
+                return Observable.Throw<CharacteristicGattResult>(new Exception("GATT write failed")).ObserveOn(Looper.MainLooper);
+            device.Station.Receive(value);
             return CrossBleAdapter.Later(new CharacteristicGattResult(value));
         }
     }

@@ -41,7 +41,7 @@ namespace Xamarin.Essentials
             if (requests.Remove(requestCode, out TaskCompletionSource<PermissionStatus> request)) request.SetResult(Status(permissions));
         }
 
-        internal static PermissionStatus Status(string[] permissions) => permissions.All(granted.Contains) ? PermissionStatus.Granted : PermissionStatus.Denied;
+        internal static PermissionStatus Status(string[] permissions) => permissions.All(p => granted.Contains(p) && Activity.Knows(p)) ? PermissionStatus.Granted : PermissionStatus.Denied;
 
         internal static Task<PermissionStatus> Request(string[] permissions)
         {

@@ -136,5 +136,8 @@ namespace Hoho.Android.UsbSerial.Extensions
             if (!usbManager.HasPermission(port.Device)) throw new UnauthorizedAccessException("No permission for " + port.Device.DeviceName);
             GroundStation.Current.Attach("USB", 64, data => Looper.MainLooper.Post(() => DataReceived?.Invoke(this, new SerialDataReceivedArgs(data))));
         }
+
+        /// <summary>Stops reading, and closes the port.</summary>
+        public void Close() => port.Close();
     }
 }

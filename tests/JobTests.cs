@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading;
+using Android.OS;
 using Xunit;
 using static SolneTec.Tests.Phone;
 
@@ -10,12 +12,26 @@ namespace SolneTec.Tests
         [Fact]
         public void Start_ShowsVersionLinksChannelsAndTheScannedStation()
         {
-            using var phone = new Phone();
-            string screen = phone.WaitFor("SteadyBluetooth #1 found");
-            Assert.Contains("1.8", screen);
-            Assert.Contains("< Bluetooth >  (connSelection)", screen);
-            Assert.Contains("< ALPHA >  (channelSelection)", screen);
-            Assert.Equal(26, phone.Run(() => ConnectionPage.m.channelSelection.Items.Count));
+            using (var phone = new Phone())
+            {
+                string screen = phone.WaitFor("SteadyBluetooth #1 found");
+                Assert.Contains("1.8", screen);
+                Assert.Contains("< Bluetooth >  (connSelection)", screen);
+                Assert.Contains("< ALPHA >  (channelSelection)", screen);
+                Assert.Equal(26, phone.Run(() => ConnectionPage.m.channelSelection.Items.Count));
+            }
+
+            // Android 11 has no Bluetooth scan and connect permissions: the others let it scan.
+            Build.VERSION.SdkInt = BuildVersionCodes.R;
+            try
+            {
+                using var android11 = new Phone(links: "ble");
+                android11.WaitFor("SteadyBluetooth #1 found");
+            }
+            finally
+            {
+                Build.VERSION.SdkInt = BuildVersionCodes.S;
+            }
         }
 
         [Fact]
@@ -63,11 +79,29 @@ namespace SolneTec.Tests
         [Fact]
         public void ConnectOverBluetooth_HandshakeShowsTheTabs()
         {
-            using var phone = new Phone(links: "ble");
-            phone.ConnectBle();
-            Assert.Equal(new[] { "ppp", "connect0" }, phone.GS.Received);
-            phone.Send(Packet()); // in 20-byte notifications
-            phone.WaitFor("RSSI -50dBm");
+            using (var phone = new Phone(links: "ble"))
+            {
+                phone.ConnectBle();
+                Assert.Equal(new[] { "ppp", "connect0" }, phone.GS.Received);
+                phone.Send(Packet()); // in 20-byte notifications
+                phone.WaitFor("RSSI -50dBm");
+            }
+
+            // The station switches off as the phone connects: the handshake's write fails, and the app goes on.
+            using (var phone = new Phone(links: "ble"))
+            {
+                phone.WaitFor("SteadyBluetooth #1 found");
+                phone.Run(() =>
+                {
+                    MainPage.m.ConnectGS();
+                    MainPage.m._connectionHandler.Update();
+                    phone.GS.Feed("OFF");
+                    return SpinWait.SpinUntil(() => { lock (phone.GS) return !phone.GS.IsOn; }, 2000);
+                });
+                Thread.Sleep(500);
+                Assert.Contains("[ Connecting... ]", phone.Screen);
+                Assert.DoesNotContain("FATAL EXCEPTION", phone.Output);
+            }
         }
 
         [Fact]
@@ -279,7 +313,15 @@ namespace SolneTec.Tests
         {
             using var phone = new Phone(links: "ble");
             phone.ConnectBle();
-            phone.Send("OFF");
+            // A command goes out as the station switches off: its write fails, and says so.
+            phone.Run(() =>
+            {
+                phone.GS.Feed("OFF");
+                SpinWait.SpinUntil(() => { lock (phone.GS) return !phone.GS.IsOn; }, 2000);
+                MainPage.m._gsHandler.SendString("ping", null);
+                return true;
+            });
+            phone.WaitForOutput("ALERT BLE ERROR: Writing to bluetooth stream failed.");
             string screen = phone.WaitFor("Oops... We lost connection");
             Assert.Contains("(restartappButton)", screen);
             phone.Send("ON");

@@ -85,9 +85,8 @@ namespace SolneTec {
 			// button ignores the press.
 			if(b.BackgroundColor != Xamarin.Forms.Color.FromHex("#C2C2C2")) return;
 			if(MainPage.USBInterface.isArmed) {
-				// Pyro packet types are consecutive from DO_FIRE_P1, offset by p, so p = 1 gives
-				// DO_FIRE_P1 + 1.
-				MainPage.USBInterface.sendPacket(new Packet(PType.DO_FIRE_P1+p, 0.0f));
+				// Pyro packet types are consecutive from DO_FIRE_P1, so pyro p = 1 gives DO_FIRE_P1.
+				MainPage.USBInterface.sendPacket(new Packet(PType.DO_FIRE_P1+p-1, 0.0f));
 				((MainPage)Parent).TeleSpeak("Firing");
 				if(b.BackgroundColor == Xamarin.Forms.Color.Salmon) return;
 				b.BackgroundColor = Xamarin.Forms.Color.Salmon;

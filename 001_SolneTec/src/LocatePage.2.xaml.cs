@@ -43,8 +43,9 @@ namespace SolneTec {
 			Utils.RunOnMainThread(()=> {
 				if(CurrPin == null) return;
 				var tel = ((MainPage)Parent).LatestPacket;
-				// need is 0 when GnssLat lies strictly between -1000 and 1000, and 1 otherwise.
-				var need = Convert.ToInt32(!(tel.GnssLat < 1000 && tel.GnssLat > -1000));
+				// need is 1 when GnssLat (degrees × 10^7) lies strictly between -1000 and 1000, no fix,
+				// and 0 otherwise.
+				var need = Convert.ToInt32(tel.GnssLat < 1000 && tel.GnssLat > -1000);
 				showmeButton.IsEnabled = need == 0;
 				showmeButton.IsVisible = need == 0;
 				if(loclockstat.Text != tel.Log0)	loclockstat.Text = tel.Log0;
@@ -81,12 +82,12 @@ namespace SolneTec {
 
         void copyCoordinatesButton_Clicked(object sender, EventArgs e) {
 			var pinCrds = CurPosLocate.Pins;
-			// The first pin in the collection is the one copied.
+			// The last pin added, the latest known location, is the one copied.
 			if(pinCrds.Count == 0) {
 				((MainPage)Parent).ShowAnnunciator("No last known\ncoordinates\navailable.", null);
 				return;
 			}
-			var pin = pinCrds[0];
+			var pin = pinCrds[pinCrds.Count - 1];
 			DependencyService.Get<IPlatformInterface>().CopyClipboard(
 				$"{pin.Position.Latitude}, {pin.Position.Longitude}");
 			((MainPage)Parent).ShowAnnunciator("Coordinates\ncopied!\n"+

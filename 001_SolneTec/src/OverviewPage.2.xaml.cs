@@ -57,12 +57,8 @@ namespace SolneTec {
 				if(num == 6) {x = -2; y=2;}
 				// Only tile 7 is moved, as a sine over a 60-second period of the clock's seconds.
 				if(num == 7) { x =-2; y=2;	
-					new List<Task> {
-					Task.Run(() => {
-					RocketFlightStates[(int)(num)].TranslationY = y*Math.Sin(DateTime.Now.Second*2*Math.PI/60);}),
-					Task.Run(() => {
+					RocketFlightStates[(int)(num)].TranslationY = y*Math.Sin(DateTime.Now.Second*2*Math.PI/60);
 					RocketFlightStates[(int)(num)].TranslationX = x*Math.Sin(DateTime.Now.Second*2*Math.PI/60);
-					})}.ForEach(t=>t.Wait());
 				}}
 			}
 		}

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Android;
+using Android.OS;
 using static Android.Manifest.Permission;
 using Xamarin.Essentials;
 
@@ -16,8 +17,12 @@ namespace SolneTec.Droid
             get
             {
                 var list = new List<(string androidPermission, bool isRuntime)>();
-                list.Add((BluetoothScan,true));
-                list.Add((BluetoothConnect,true));
+                // The scan and connect permissions came with Android 12 (S); older versions deny them.
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
+                {
+                    list.Add((BluetoothScan,true));
+                    list.Add((BluetoothConnect,true));
+                }
                 list.Add((AccessFineLocation, true));
                 list.Add((AccessCoarseLocation, true));
                 list.Add((Bluetooth, true));

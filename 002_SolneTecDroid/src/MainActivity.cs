@@ -112,18 +112,24 @@ namespace SolneTec.Droid
         // Returns -1 with no devices, 1 once access is granted, and 0 while it is still pending.
         public int USB_GetAuth(int device)
         {
-            // Only the first call sends a request. Later calls poll HasPermission against the list
-            // from that call.
+            // Each call reads the device list again, so an unplugged device gives -1 and a
+            // replugged one is polled, not a stale one. A request is sent when none is waiting; a
+            // grant, or the device going away, ends the wait, so the next connection asks again.
+            USB_GetDeviceNames();
+            if (connectedUsbDevices.Length == 0)
+            {
+                askingAuth = false;
+                return -1;
+            }
             if (!askingAuth)
             {
-                USB_GetDeviceNames();
-                if (connectedUsbDevices.Length == 0) return -1;
                 // Android 12 targets need an explicit mutability flag on a PendingIntent.
                 PendingIntent pi = PendingIntent.GetBroadcast(this, 0, new Intent(ACTION_USB_PERMISSION), PendingIntentFlags.Immutable);
                 usbManager.RequestPermission(connectedUsbDevices[device], pi);
                 askingAuth = true;
             }
             var auth = usbManager.HasPermission(connectedUsbDevices[device]);
+            askingAuth = !auth;
             return auth ? 1 : 0;
         }
         public bool USB_OpenPort(int device)
@@ -155,12 +161,13 @@ namespace SolneTec.Droid
             {
                 serialIoManager.Open(usbManager, 4096);
                 // DTR and RTS can only be raised on an open port. Any exception from opening
-                // reports failure.
+                // reports failure and leaves no port to send to.
                 serialPort.SetDTR(true);
                 serialPort.SetRTS(true);
             }
             catch (Exception)
             {
+                serialPort = null;
                 return false;
             }
             return serialPort!=null;
@@ -230,7 +237,9 @@ namespace SolneTec.Droid
         {
             if (serialPort == null)
                 return;
-            serialPort.Close();
+            // The I/O manager stops reading and closes the port; with no port left, sends return -100.
+            serialIoManager.Close();
+            serialPort = null;
         }
         #endregion
     }

@@ -27,6 +27,8 @@ namespace SolneTec.Scripts
         IAdapter BTadapter;
         IGattCharacteristic BTwrite;
         IGattCharacteristic BTnotify;
+        IDisposable BTstatusSubscription;
+        IDisposable BTdisconnectSubscription;
 
         byte[] BT_receiveBuffer = new byte[1024];
         int BT_receiveAvailable = 0;
@@ -112,8 +114,9 @@ namespace SolneTec.Scripts
         {
             if (gsConnTypeBT)
             {
-                //Toggle disconnect subscription for BT connections
-                detectedBTDev.WhenDisconnected().Subscribe(obj => {
+                //Toggle disconnect subscription for BT connections; the previous connection's is let go
+                BTdisconnectSubscription?.Dispose();
+                BTdisconnectSubscription = detectedBTDev.WhenDisconnected().Subscribe(obj => {
                     Disconnected();
                 });
             }
@@ -142,9 +145,9 @@ namespace SolneTec.Scripts
 
             try
             {
-                // Subscriptions are added on every call, and none are disposed here, so each
-                // connect attempt adds another status handler to the same device.
-                detectedBTDev.WhenStatusChanged().Subscribe(obj =>
+                // Each connect attempt replaces the previous attempt's status handler on the device.
+                BTstatusSubscription?.Dispose();
+                BTstatusSubscription = detectedBTDev.WhenStatusChanged().Subscribe(obj =>
                 {
                     if (detectedBTDev != null)
                     {
@@ -183,23 +186,25 @@ namespace SolneTec.Scripts
                                                         BT_receiveAvailable += notif.Data.Length;
                                                     }
                                                 });
+                                            }, exception => {
+                                                MainPage.m.ShowNotification("BLE ERROR", "Exception: " + exception.Message);
                                             });
                                             
                                             //SEND DUMMY PACKET TO BE AVAILABLE FOR NOTIFY
                                             byte[] dummy = new byte[] { (byte)'p', (byte)'p', (byte)'p', (byte)'\n' };
                                             BTwrite.WriteWithoutResponse(dummy).Subscribe( r=> {
                                                 // The handshake counts as sent only when the write
-                                                // result carries data; an empty result throws
-                                                // instead of calling ConnectGS.
+                                                // result carries data; an empty result or a failed
+                                                // write is reported instead of calling ConnectGS.
                                                 if (r.Data.Length > 0) //SUCCESS !!!
                                                 {
                                                     //START CONNECTION AS USUAL:
                                                     MainPage.m._gsHandler.ConnectGS(ConnectionPage.m.channelSelection.SelectedIndex);
                                                 }
-                                                else throw new Exception("first dummy packet failed to send");
+                                                else MainPage.m.ShowNotification("BLE ERROR", "Exception: first dummy packet failed to send");
 
                                             }, exception => {
-                                                    throw new Exception("write request failed");
+                                                    MainPage.m.ShowNotification("BLE ERROR", "Exception: write request failed");
                                             });
                                             // Set right after the write is issued, before its
                                             // result arrives, so a second Connected event during
@@ -341,6 +346,8 @@ namespace SolneTec.Scripts
                 //Add \n terminator
                 byte[] bdata = Encoding.ASCII.GetBytes(data + "\n");
                 BTwrite.WriteWithoutResponse(bdata).Subscribe(r => {
+                }, exception => {
+                    MainPage.m.ShowNotification("BLE ERROR", "Writing to bluetooth stream failed.");
                 });
             }
             catch
