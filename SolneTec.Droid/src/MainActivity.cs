@@ -211,7 +211,7 @@ namespace SolneTec.Droid
             }
             return null;
         }
-        public int USB_DataRecevied()
+        public int USB_DataReceived()
         {
             return USB_receiveAvailable;
         }

@@ -10,7 +10,7 @@ namespace SolneTec
         bool USB_OpenPort(int device);
         int USB_SendData(string str);
         byte[] USB_GetData();
-        int USB_DataRecevied();
+        int USB_DataReceived();
         void USB_ClosePort();
     }
 }

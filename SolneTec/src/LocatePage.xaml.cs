@@ -37,9 +37,9 @@ namespace SolneTec
             double Phi1 = latitude * 0.017453292519943295;
             double Lambda1 = longitude * 0.017453292519943295;
             double Phi2 = otherLatitude * 0.017453292519943295;
-            double Nb1 = otherLongitude * 0.017453292519943295 - Lambda1;
+            double DeltaLambda = otherLongitude * 0.017453292519943295 - Lambda1;
 
-            double d = Math.Pow(Math.Sin((Phi2 - Phi1) / 2), 2) + Math.Cos(Phi1) * Math.Cos(Phi2) * Math.Pow(Math.Sin(Nb1 / 2), 2);
+            double d = Math.Pow(Math.Sin((Phi2 - Phi1) / 2), 2) + Math.Cos(Phi1) * Math.Cos(Phi2) * Math.Pow(Math.Sin(DeltaLambda / 2), 2);
             // Haversine distance in metres with a mean Earth radius of 6376500 m; 0.0174532...
             // converts degrees to radians.
             return 6376500.0 * (2.0 * Math.Atan2(Math.Sqrt(d), Math.Sqrt(1.0 - d)));

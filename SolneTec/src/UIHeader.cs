@@ -10,10 +10,10 @@ namespace SolneTec
         Label channellabel;
         BoxView rxBar;
 
-        int uii = 0;
+        int uiTicks = 0;
 
         // State names, indexed by (int)MainPage.m.status; the speaker says them too.
-        public static string[] hrstra = new string[] { "IDLE DISARMED", "PYRO UNLOCKED", "COUNTDOWN", "WAIT LAUNCH", "ASCENT", "DESCENT", "TOUCHDOWN" };
+        public static string[] statusNames = new string[] { "IDLE DISARMED", "PYRO UNLOCKED", "COUNTDOWN", "WAIT LAUNCH", "ASCENT", "DESCENT", "TOUCHDOWN" };
 
         public void UpdateData()
         {
@@ -32,11 +32,11 @@ namespace SolneTec
             }
 
             // Buffer Timer
-            if (uii == 0)
+            if (uiTicks == 0)
             {
                 UpdateUI();
-                // Only the first call (uii still 0) starts the repeating timer, because UpdateUI
-                // increments uii on every tick; later calls must not add more timers. UpdateUI
+                // Only the first call (uiTicks still 0) starts the repeating timer, because UpdateUI
+                // increments uiTicks on every tick; later calls must not add more timers. UpdateUI
                 // returns true, so the timer keeps firing every 500 ms for the life of the app.
                 Device.StartTimer(TimeSpan.FromMilliseconds(500), UpdateUI);
             }
@@ -62,7 +62,7 @@ namespace SolneTec
                 ((Frame)statuslabel.Parent).IsVisible = true;
             }
 
-            // This palette is indexed by (int)MainPage.m.status, as is the name array hrstra, so
+            // This palette is indexed by (int)MainPage.m.status, as is the name array statusNames, so
             // both must keep one entry per state in the same order (seven states, 0 to 6).
             Color[] statuscols = new Color[] { Color.White, Color.Yellow, Color.Turquoise, Color.OrangeRed, Color.CornflowerBlue, Color.Fuchsia, Color.MediumSpringGreen };
 
@@ -82,16 +82,16 @@ namespace SolneTec
 
             // The ticks run in a cycle of six: on ticks 0 and 1 (one second) the label shows the
             // device ID, and on ticks 2 to 5 (two seconds) it shows the flight state.
-            if (uii % 6 < 2)
+            if (uiTicks % 6 < 2)
             {
                 statuslabel.Text = "Galvobex <strong>#" + MainPage.m._gsHandler.GetValue("uid") + "</strong>";
             }
             else
             {
-                statuslabel.Text = "<strong>" + hrstra[(int)MainPage.m.status] + "</strong>";
+                statuslabel.Text = "<strong>" + statusNames[(int)MainPage.m.status] + "</strong>";
             }
                 
-            uii++;
+            uiTicks++;
 
             return true;
         }

@@ -363,7 +363,7 @@ namespace SolneTec.Scripts
             BTadapter?.Advertiser.Stop();
         }
 
-        public int BT_DataRecevied()
+        public int BT_DataReceived()
         {
             // This gives only the count; BT_GetData takes the bytes and resets the count to zero.
             return BT_receiveAvailable; //return private length var. Another function will copy all the data.

@@ -73,9 +73,9 @@ namespace SolneTec.Scripts
             byte[] data = null;
             if (MainPage.m._connectionHandler.gsConnTypeBT)
             {
-                if (MainPage.m._connectionHandler.BT_DataRecevied() > 0) data = MainPage.m._connectionHandler.BT_GetData();
+                if (MainPage.m._connectionHandler.BT_DataReceived() > 0) data = MainPage.m._connectionHandler.BT_GetData();
             }
-            else if (MainPage.USBInterface.USB_DataRecevied() > 0)
+            else if (MainPage.USBInterface.USB_DataReceived() > 0)
             {
                 data = MainPage.USBInterface.USB_GetData();
             }

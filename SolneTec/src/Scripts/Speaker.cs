@@ -43,7 +43,7 @@ namespace SolneTec.Scripts
             if (status == lastStatus) return;
             lastStatus = status;
 
-            Speak(UIHeader.hrstra[status], false);
+            Speak(UIHeader.statusNames[status], false);
             if (MainPage.m.status == MainPage.FlightStatus.STATUS_TOUCHDOWN)
             {
                 float peak = MainPage.m.maxAltitude * (MainPage.m.useImperialUnits ? 3.28084f : 1.0f);
