@@ -72,13 +72,13 @@ namespace SolneTec.Droid
         #region Location Authorization
         public async Task GetLocationAuth()
         {
-            var status = await Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.LocationWhenInUse>();
+            await Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.LocationWhenInUse>();
         }
         #endregion
         #region Bluetooth Authorization
         public async Task GetBluetoothAuth()
         {
-            var status = await Xamarin.Essentials.Permissions.RequestAsync<BLEPermission>();
+            await Xamarin.Essentials.Permissions.RequestAsync<BLEPermission>();
         }
         public bool HasBluetoothAuth()
         {
@@ -148,9 +148,7 @@ namespace SolneTec.Droid
 
             // The device index is a position in the prober's driver list, not in the device-name
             // list.
-            var adriver = drivers[device];
-
-            serialPort = adriver.Ports[0]; // Most devices have just one port (port 0)
+            serialPort = drivers[device].Ports[0]; // Most devices have just one port (port 0)
 
             serialIoManager = new SerialInputOutputManager(serialPort) { BaudRate = 9600, DataBits = 8, StopBits = StopBits.One, Parity = Parity.None };
             serialIoManager.DataReceived += (object sender, SerialDataReceivedArgs e) =>
@@ -184,9 +182,7 @@ namespace SolneTec.Droid
                 byte[] data = Encoding.ASCII.GetBytes(str);
                 // Waits up to 1000 ms and returns the number of bytes written. -100 means no port
                 // is open.
-                int n = serialPort.Write(data, 1000);
-
-                return n;
+                return serialPort.Write(data, 1000);
             }
             return -100;
         }

@@ -27,7 +27,7 @@ namespace SolneTec
 		{
 			// A status of 1 or more means the pyro outputs are unlocked, and 2 or more means armed
 			// for flight, so the button text can show DISARM while the panel still says not armed.
-			if ((int)MainPage.m.status >= 1)
+			if (MainPage.m.status >= MainPage.FlightStatus.STATUS_ARMED)
 				armButton.Text = "DISARM";
 			else
 				armButton.Text = "UNLOCK PYRO";
@@ -63,13 +63,13 @@ namespace SolneTec
             bool everything_ok = !MainPage.m.warn_continuity &
                                  !MainPage.m.warn_config &
                                  !MainPage.m.warn_batt &
-                                 (int)MainPage.m.status >= 2;
+                                 MainPage.m.status >= MainPage.FlightStatus.STATUS_ENGAGED_COUNTDOWN;
 
             string str = "";
 
             if (!everything_ok)
             {
-                str += (int)MainPage.m.status >= 2 ? "WARNING\n\nArming OK\n" : "NOT READY FOR FLIGHT\n\nNot armed\n";
+                str += MainPage.m.status >= MainPage.FlightStatus.STATUS_ENGAGED_COUNTDOWN ? "WARNING\n\nArming OK\n" : "NOT READY FOR FLIGHT\n\nNot armed\n";
                flightReadinessPanel.BackgroundColor = Color.Red;
             }
             else
@@ -84,7 +84,7 @@ namespace SolneTec
             flightReadinessText.Text = str;
 
             // The readiness panel only stays enabled while status is below 4.
-            flightReadinessPanel.IsEnabled = (int)MainPage.m.status < 4;
+            flightReadinessPanel.IsEnabled = MainPage.m.status < MainPage.FlightStatus.STATUS_ASCENT;
         }
        
 
@@ -96,7 +96,7 @@ namespace SolneTec
 
 		async void armButton_Clicked(object sender, EventArgs e)
 		{
-			if ((int)MainPage.m.status >= 1)
+			if (MainPage.m.status >= MainPage.FlightStatus.STATUS_ARMED)
 			{
 				// ask for confirmation first
 				if (await MainPage.m.DisplayAlert("Are you sure you want to DISARM your Galvobex ?", "", "DISARM", "Cancel"))
@@ -112,7 +112,7 @@ namespace SolneTec
 		async void FirePyro(int p, object sender)
 		{
 			// Firing requires pyro outputs to be at least unlocked, status 1 or more.
-			if ((int)MainPage.m.status < 1 )
+			if (MainPage.m.status < MainPage.FlightStatus.STATUS_ARMED)
 			{
 				await MainPage.m.DisplayAlert("You need to arm first !", "", "OK");
 				return;

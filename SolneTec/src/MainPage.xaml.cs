@@ -173,7 +173,6 @@ namespace SolneTec
         {
             await DisplayAlert("Galvobex version mismatch !", "update on evbera.example\nFT version: " + FTversion_str + "\nGalvobex fw version: " + fwstr, "OK");
             Restart(false, "");
-            Restart(false, "");
         }
 
         public void NewPacketReceived(bool newdata) //called when new data is received from packet in timely fashion
@@ -272,10 +271,10 @@ namespace SolneTec
         public void FlightTimeInter() //interpolates the value of flightTime, used for T+0.0 display
         {
             // IDLE and ARMED, or a lost connection, leave the displayed time untouched.
-            if (((int)status >= (int)FlightStatus.STATUS_ENGAGED_COUNTDOWN) && connected)
+            if ((status >= FlightStatus.STATUS_ENGAGED_COUNTDOWN) && connected)
             {
                 if (status == FlightStatus.STATUS_ENGAGED_COUNTDOWN ||
-                    (int)status >= (int)FlightStatus.STATUS_ASCENT)
+                    status >= FlightStatus.STATUS_ASCENT)
                 {
                     // Update runs on a 100 ms timer, so each tick adds 0.1 s. The next packet
                     // overwrites flightTime with the received time.

@@ -89,10 +89,8 @@ namespace SolneTec
 
         private void sendcfgButton_Clicked(object sender, EventArgs e)
         {
-            string cmd;
             // With no selection SelectedIndex is -1, which sends "chnl-1". Index 3 sends "chnl3".
-            cmd = "chnl" + channelSelection.SelectedIndex;
-            MainPage.m._gsHandler.SendString(cmd, (Button)sender);
+            MainPage.m._gsHandler.SendString("chnl" + channelSelection.SelectedIndex, (Button)sender);
         }
     }
 }

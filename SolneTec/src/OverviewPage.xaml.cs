@@ -60,8 +60,7 @@ namespace SolneTec
             }
             else
             {
-                string c = "ARM FOR FLIGHT";
-                rocButton.Text = c;
+                rocButton.Text = "ARM FOR FLIGHT";
                 MainPage.m.flightEngaged = false;
             }
 

@@ -277,7 +277,6 @@ namespace SolneTec.Scripts
             if (scannedBTDevices == null)
             {
                 scannedBTDevices = new ObservableCollection<IScanResult>();
-                var status = BTadapter.Status; //check status
             }
 
             if (BTadapter.Status == AdapterStatus.PoweredOn) //Verify BT status OK
